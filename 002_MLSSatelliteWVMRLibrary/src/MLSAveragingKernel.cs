@@ -65,6 +65,7 @@ namespace MLSSatelliteWVMRLibrary
             // kernel row is read with the same line count.
             int tlines = (int)Math.Ceiling(numlines / (double)6); //Determine how many lines it will take to read in all the pressure levels, as there are 6 columns per line in the file
             this.pressureLevels.Clear();
+            this.kernelData.Clear();
             for (int i = 0; i < tlines; i++)
             {
                 string[] spress = sr.ReadLine().Split(sep,StringSplitOptions.RemoveEmptyEntries);
@@ -89,8 +90,6 @@ namespace MLSSatelliteWVMRLibrary
                 if (nextrowlist.Count != numlines) { throw new Exception("Invalid averaging kernel row size of " + nextrowlist.Count + " in: " + filename); }
                 this.kernelData.Add(nextrowlist);
             }
-            // LoadKernel does not clear existing rows, so a second load on the same instance fails
-            // this row-count check.
             if (this.kernelData.Count!=numlines) { throw new Exception("Invalid number of kernel rows ("+this.kernelData.Count+") in:" + filename); }
             sr.Close();
         }

@@ -57,7 +57,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 			precisionList   = new List<List<double>>();
 
             ReportStatusMessage("Downloading NRT MLS for day " + mlsDayOfYear + "...");
-            SetProgress(0);
+            if (SetProgress != null) { SetProgress(0); }
 			
 			try
 			{
@@ -365,12 +365,12 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                     // We only need to update every 2% or so.
                     if (progress % 2 == 0)
                     {
-                        SetProgress(progress);
+                        if (SetProgress != null) { SetProgress(progress); }
                     }
 
                 }  // end for each file name
 
-                SetProgress(100);
+                if (SetProgress != null) { SetProgress(100); }
                 ReportStatusMessage("Finished downloading NRT MLS for day " + mlsDayOfYear + ", " + l2gpValueList.Count() + " data points found");
             } // end of try
 			catch(Exception ex)

@@ -105,9 +105,9 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
             this.timeList.AddRange( dataToAppend.timeList );
             this.latitudeList.AddRange( dataToAppend.latitudeList );
             this.longitudeList.AddRange( dataToAppend.longitudeList );
-            // Pressure is added to, not replaced, so after two files the level list is twice as
-            // long and the screener's level loop overruns each profile's value list.
-            this.pressureList.AddRange( dataToAppend.pressureList );
+            // Pressure is one shared list of levels for every profile, so it is replaced, not
+            // added to.
+            this.pressureList = dataToAppend.pressureList;
             this.statusList.AddRange( dataToAppend.statusList );
             this.qualityList.AddRange( dataToAppend.qualityList );
             this.convergenceList.AddRange( dataToAppend.convergenceList );
