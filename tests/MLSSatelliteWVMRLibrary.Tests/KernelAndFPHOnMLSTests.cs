@@ -20,7 +20,7 @@ namespace MLSSatelliteWVMRLibrary.Tests
             {
                 kernel.LoadKernel(file);
                 Assert.Equal(55, kernel.PressureLevels.Count);
-                Assert.Equal(Swath.Grid, kernel.PressureLevels, new Tolerance(0.01));
+                Assert.Equal(Swath.Grid, kernel.PressureLevels, (x, y) => Math.Abs(x - y) < 0.01);
                 DenseMatrix matrix = kernel.ToMatrix();
                 Assert.Equal(55, matrix.RowCount);
                 Assert.Equal(55, matrix.ColumnCount);
@@ -131,14 +131,6 @@ namespace MLSSatelliteWVMRLibrary.Tests
             Assert.Throws<Exception>(() => new FPHOnMLS(new List<double>(), grid, 0, 0, vmr, pressure, altitude, null, MLSVersion.V4));
             Assert.Throws<Exception>(() => new FPHOnMLS(MedianVMR, grid, 0, 0, new List<double>(), pressure, altitude, null, MLSVersion.V4));
             Assert.Throws<Exception>(() => new FPHOnMLS(MedianVMR, grid, 0, 0, vmr, pressure.Skip(1).ToList(), altitude, null, MLSVersion.V4));
-        }
-
-        private class Tolerance : IEqualityComparer<double>
-        {
-            private readonly double tolerance;
-            public Tolerance(double tolerance) { this.tolerance = tolerance; }
-            public bool Equals(double x, double y) => Math.Abs(x - y) <= tolerance;
-            public int GetHashCode(double obj) => 0;
         }
     }
 }
