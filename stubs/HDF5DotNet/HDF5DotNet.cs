@@ -27,14 +27,14 @@ namespace HDF5DotNet
     public class H5DataTypeId
     {
         internal readonly long Id;
+        private static readonly IntPtr Library = NativeLibrary.Load("hdf5_serial", typeof(H5DataTypeId).Assembly, null);
 
         /// <summary>
         /// The native type ids are library globals, set only once H5.Open has run.
         /// </summary>
         public H5DataTypeId(H5T.H5Type type)
         {
-            IntPtr library = NativeLibrary.Load("hdf5_serial", typeof(H5DataTypeId).Assembly, null);
-            Id = Marshal.ReadInt64(NativeLibrary.GetExport(library, "H5T_" + type + "_g"));
+            Id = Marshal.ReadInt64(NativeLibrary.GetExport(Library, "H5T_" + type + "_g"));
         }
     }
 

@@ -21,10 +21,19 @@ namespace MLSSatelliteWVMRLibrary.Tests
 
         private readonly List<string> errors = new List<string>();
 
+        private MLSRetrieval NewRetrieval() => new MLSRetrieval { ReportError = (s, f) => errors.Add(s + ": " + f), ReportStatusMessage = m => { } };
+
+        private static SecureString Password()
+        {
+            SecureString password = new SecureString();
+            foreach (char c in "secret") { password.AppendChar(c); }
+            return password;
+        }
+
         private MLSRetrieval Retrieve(DateTime start, DateTime end, double lat, double lon, MLSRetrieval.MLSDataServer server,
             string username = null, SecureString password = null)
         {
-            MLSRetrieval retrieval = new MLSRetrieval { ReportError = (s, f) => errors.Add(s + ": " + f), ReportStatusMessage = m => { } };
+            MLSRetrieval retrieval = NewRetrieval();
             retrieval.StartMLSDownloading(start, end, lat, lon, 5, 5, MLSDataType.H2O, MLSVersion.V4, server, username, password);
             retrieval.WaitOnMLSDownloadFinishing();
             Assert.True(retrieval.IsMLSDownloadingFinished());
@@ -112,10 +121,8 @@ namespace MLSSatelliteWVMRLibrary.Tests
             Directory.CreateDirectory(folder);
             new Swath(2, today.AddHours(3), 40, -105).WriteHe5(Path.Combine(folder, "MLS-Aura_L2GP-H2O_v05-01-c01_NRT_a.he5"));
             new Swath(1, today.AddHours(4), 42, -103).WriteHe5(Path.Combine(folder, "MLS-Aura_L2GP-H2O_v05-01-c01_NRT_b.he5"));
-            SecureString password = new SecureString();
-            foreach (char c in "secret") { password.AppendChar(c); }
 
-            MLSRetrieval retrieval = Retrieve(today, today.AddHours(23), 41, -104, MLSRetrieval.MLSDataServer.nearRealTime, "user", password);
+            MLSRetrieval retrieval = Retrieve(today, today.AddHours(23), 41, -104, MLSRetrieval.MLSDataServer.nearRealTime, "user", Password());
 
             Assert.Empty(errors);
             Assert.Equal(new[] { 40.0, 40, 42 }, retrieval.MLSData.MLSProfileList.Select(p => p.Latitude));
@@ -132,7 +139,7 @@ namespace MLSSatelliteWVMRLibrary.Tests
             early.Time[1] += 7200;   // past the window
             PublishOPeNDAP("acdisc.gsfc.nasa.gov", "/opendap", (first, late), (first.AddDays(1), early));
 
-            MLSRetrieval retrieval = new MLSRetrieval { ReportError = (s, f) => errors.Add(s + ": " + f), ReportStatusMessage = m => { } };
+            MLSRetrieval retrieval = NewRetrieval();
             int medianLevelsAtCallback = -1;
             List<int> progress = new List<int>();
             retrieval.DownloadFinishedCallback = () => medianLevelsAtCallback = retrieval.MLSData.MLSMedianValueList.Count;
@@ -195,9 +202,7 @@ namespace MLSSatelliteWVMRLibrary.Tests
         [Fact]
         public void EarthdataSignInLeavesTheSessionCookie()
         {
-            SecureString password = new SecureString();
-            foreach (char c in "secret") { password.AppendChar(c); }
-            CookieAwareWebClient.Instance.LogIntoNASAEarthdataIfNecessary("user", password);
+            CookieAwareWebClient.Instance.LogIntoNASAEarthdataIfNecessary("user", Password());
             Assert.True(CookieAwareWebClient.Instance.NumCookies > 0);
         }
     }
