@@ -22,12 +22,16 @@ namespace HDF5Quavedex
 		//Wrap H5D.open & H5D.close for convenience
 		public static List<List<double>> ReadDatasetAs2DDoubleList(long fileID, string datasetName)
 		{
-			// The dataset is closed only when the read returns normally. If the read throws, the
-			// handle stays open, and the type and space handles opened inside also stay open.
+			// The dataset is closed whether the read returns or throws.
 			var datasetID = H5D.open(fileID, datasetName);
-			var res = ReadDatasetAs2DDoubleList(datasetID);
-			H5D.close(datasetID);
-			return res;
+			try
+			{
+				return ReadDatasetAs2DDoubleList(datasetID);
+			}
+			finally
+			{
+				H5D.close(datasetID);
+			}
 		}
 
 		private static List<List<double>> ReadDatasetAs2DDoubleList(long datasetID)
@@ -44,7 +48,10 @@ namespace HDF5Quavedex
 			}
 			var dims = H5S.get_simple_extent_ndims(space_id);
 			if (dims != 2)
+			{
+				H5S.close(space_id);
 				throw new Exception("Invalid num dims for 2D output");
+			}
 
 			var dims_out = new ulong[dims];
 			var maxdims = new ulong[dims];
@@ -70,6 +77,8 @@ namespace HDF5Quavedex
 			var class2 = H5T.get_class(type_id);
 			if (class2 != H5T.class_t.FLOAT)
 			{
+				H5T.close(type_id);
+				H5S.close(space_id);
 				throw new Exception("Only float or double hdf types supported, instead this type class is " + class2.ToString());
 			}
 			var bytesPerPoint = (long)H5T.get_size(type_id);
@@ -78,7 +87,22 @@ namespace HDF5Quavedex
 			var dataGCHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
 			var dataIn = dataGCHandle.AddrOfPinnedObject();
 			//Read the data into the array
-			H5D.read(datasetID, type_id, space_id, 0, 0, dataIn);
+			var readStatus = H5D.read(datasetID, type_id, space_id, 0, 0, dataIn);
+
+			//Release resources
+			dataGCHandle.Free();
+			if(H5T.close(type_id) < 0)
+			{
+				throw new Exception("Unable to close datatype");
+			}
+			if (H5S.close(space_id) < 0)
+			{
+				throw new Exception("Unable to close dataspace");
+			}
+			if (readStatus < 0)
+			{
+				throw new Exception("Unable to read dataset");
+			}
 
 			//Convert the data to a list of doubles
 			var res = new List<List<double>>();
@@ -122,17 +146,6 @@ namespace HDF5Quavedex
 				res.Add(rowList);
 			}
 
-			//Release resources
-			dataGCHandle.Free();
-			if(H5T.close(type_id) < 0)
-			{
-				throw new Exception("Unable to close datatype");
-			}
-			if (H5S.close(space_id) < 0)
-			{
-				throw new Exception("Unable to close dataspace");
-			}
-
 			return res;
 		}
 		//END ReadDatasetAs2DDoubleList
@@ -140,9 +153,14 @@ namespace HDF5Quavedex
 		public static List<double> ReadDatasetAs1DDoubleList(long fileID, string datasetName)
 		{
 			var datasetID = H5D.open(fileID, datasetName);
-			var res = ReadDatasetAs1DDoubleList(datasetID);
-			H5D.close(datasetID);
-			return res;
+			try
+			{
+				return ReadDatasetAs1DDoubleList(datasetID);
+			}
+			finally
+			{
+				H5D.close(datasetID);
+			}
 		}
 
 		private static List<double> ReadDatasetAs1DDoubleList(long datasetID)
@@ -153,6 +171,7 @@ namespace HDF5Quavedex
 				throw new Exception("Invalid datatype ID");
 			}
 			var class2 = H5T.get_class(type_id);
+			H5T.close(type_id);
 			if (class2 != H5T.class_t.FLOAT)
 			{
 				throw new Exception("Only float or double hdf types supported, instead this type class is " + class2.ToString());
@@ -197,9 +216,14 @@ namespace HDF5Quavedex
 		public static List<int> ReadDatasetAs1DIntList(long fileID, string datasetName)
 		{
 			var datasetID = H5D.open(fileID, datasetName);
-			var res = ReadDatasetAs1DIntList(datasetID);
-			H5D.close(datasetID);
-			return res;
+			try
+			{
+				return ReadDatasetAs1DIntList(datasetID);
+			}
+			finally
+			{
+				H5D.close(datasetID);
+			}
 		}
 
 		private static List<int> ReadDatasetAs1DIntList(long datasetID)
@@ -210,6 +234,7 @@ namespace HDF5Quavedex
 				throw new Exception("Invalid datatype ID");
 			}
 			var class2 = H5T.get_class(type_id);
+			H5T.close(type_id);
 			if (class2 != H5T.class_t.INTEGER)
 			{
 				throw new Exception("Only int hdf types supported, instead this type class is " + class2.ToString());
@@ -287,7 +312,7 @@ namespace HDF5Quavedex
 			var dataGCHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
 			var dataIn = dataGCHandle.AddrOfPinnedObject();
 			//Read the data into the array
-			H5D.read(datasetID, type_id, space_id, 0, 0, dataIn);
+			var readStatus = H5D.read(datasetID, type_id, space_id, 0, 0, dataIn);
 			//Release resources
 			dataGCHandle.Free();
 			if (H5T.close(type_id) < 0)
@@ -297,6 +322,10 @@ namespace HDF5Quavedex
 			if (H5S.close(space_id) < 0)
 			{
 				throw new Exception("Unable to close dataspace");
+			}
+			if (readStatus < 0)
+			{
+				throw new Exception("Unable to read dataset");
 			}
 			return data;
 		}
@@ -370,7 +399,7 @@ namespace HDF5Quavedex
 			var dataGCHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
 			var dataIn = dataGCHandle.AddrOfPinnedObject();
 			//Read the data into the array
-			H5D.read(datasetID, type_id, space_id, 0, 0, dataIn);
+			var readStatus = H5D.read(datasetID, type_id, space_id, 0, 0, dataIn);
 
 			//Get name & datatype for each member
 			res = new List<CompoundDatatypeMember>();
@@ -381,6 +410,7 @@ namespace HDF5Quavedex
 				// Member names are decoded as ANSI, so ColIndexOf needs an exact ordinal match
 				// against this form.
 				member.Name = Marshal.PtrToStringAnsi(name);
+				H5.free_memory(name);
 				member.Index = H5T.get_member_index(type_id, member.Name);
 				// The name must map back to the same position. Two members with the same name
 				// would give the first index and fail this check.
@@ -398,6 +428,25 @@ namespace HDF5Quavedex
 				member.Value = new List<object>();
 
 				res.Add(member);
+			}
+
+			//Release resources
+			dataGCHandle.Free();
+			if (H5T.close(type_id) < 0)
+			{
+				throw new Exception("Unable to close datatype");
+			}
+			if (H5S.close(space_id) < 0)
+			{
+				throw new Exception("Unable to close dataspace");
+			}
+			if (H5D.close(datasetID) < 0)
+			{
+				throw new Exception("Unable to close dataset");
+			}
+			if (readStatus < 0)
+			{
+				throw new Exception("Unable to read dataset");
 			}
 
 			//Read each row, each member incrementally through the byte array
@@ -428,9 +477,9 @@ namespace HDF5Quavedex
 							switch (member.NumBytes)
 							{
 								case 1:
-									// A one-byte integer is read as unsigned, 0 to 255, whether
-									// the stored type is signed or not.
-									val = (int)data[dataArrayOffset];
+									// A one-byte integer keeps its sign: -128 to 127 when signed,
+									// 0 to 255 when not.
+									val = H5T.get_sign(member.DatatypeID) == H5T.sign_t.SGN_2 ? (int)(sbyte)data[dataArrayOffset] : (int)data[dataArrayOffset];
 									break;
 								case 2:
 									val = BitConverter.ToInt16(data.SubArray(dataArrayOffset, member.NumBytes), 0);
@@ -459,11 +508,10 @@ namespace HDF5Quavedex
 							}
 							break;
 						case H5T.class_t.STRING:
-							// Fixed-length strings are decoded over their whole width, so padding
-							// bytes such as trailing nulls stay in the text. Variable-length
-							// strings store a pointer in this field, and reading it this way gives
-							// meaningless text.
-							val = Encoding.UTF8.GetString(data.SubArray(dataArrayOffset, member.NumBytes));
+							// Fixed-length strings are decoded over their whole width, less the
+							// trailing null padding. Variable-length strings store a pointer in
+							// this field, and reading it this way gives meaningless text.
+							val = Encoding.UTF8.GetString(data.SubArray(dataArrayOffset, member.NumBytes)).TrimEnd('\0');
 							break;
 						default:
 							throw new Exception("Unrecognized compound member type class: " + member.Class);
@@ -475,20 +523,6 @@ namespace HDF5Quavedex
 				runningByteCount += bytesPerPoint;
 			}
 
-			//Release resources
-			dataGCHandle.Free();
-			if (H5T.close(type_id) < 0)
-			{
-				throw new Exception("Unable to close datatype");
-			}
-			if (H5S.close(space_id) < 0)
-			{
-				throw new Exception("Unable to close dataspace");
-			}
-			if (H5D.close(datasetID) < 0)
-			{
-				throw new Exception("Unable to close dataset");
-			}
 			return res;
 		}
 		//END ReadCompoundType

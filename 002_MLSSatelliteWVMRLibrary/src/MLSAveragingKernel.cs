@@ -53,7 +53,7 @@ namespace MLSSatelliteWVMRLibrary
             char[] sep = { ' ' } ;
             FileInfo fi = new FileInfo(filename);
             if (!fi.Exists) { throw new Exception("Averaging kernel file does not exist: " + filename); }
-            StreamReader sr = new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read));
+            using StreamReader sr = new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read));
             // The header is located purely by line position: seven lines are skipped, the eighth
             // must split into exactly three tokens, and the second token is the level count.
             for (int i = 0; i < 7; i++) { sr.ReadLine(); }

@@ -17,6 +17,9 @@ namespace HDF.PInvoke
 
         [DllImport(Constants.DLLFileName, EntryPoint = "H5close")]
         public static extern int close();
+
+        [DllImport(Constants.DLLFileName, EntryPoint = "H5free_memory")]
+        public static extern int free_memory(IntPtr mem);
     }
 
     public static class H5F
@@ -80,6 +83,11 @@ namespace HDF.PInvoke
         }
 
         public enum direction_t { DEFAULT = 0, ASCEND = 1, DESCEND = 2 }
+
+        public enum sign_t { ERROR = -1, NONE = 0, SGN_2 = 1, NSGN = 2 }
+
+        [DllImport(Constants.DLLFileName, EntryPoint = "H5Tget_sign")]
+        public static extern sign_t get_sign(long type_id);
 
         [DllImport(Constants.DLLFileName, EntryPoint = "H5Tget_class")]
         public static extern class_t get_class(long type_id);

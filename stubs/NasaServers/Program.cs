@@ -32,6 +32,8 @@ app.Run(async context =>
         {
             string token = Guid.NewGuid().ToString("N");
             issuedTokens[token] = true;
+            // The home page opens a visitor session with a cookie of its own, before any sign-in.
+            context.Response.Cookies.Append("urs_visit", token);
             await context.Response.WriteAsync("<form action=\"/login\" method=\"post\">\n" +
                 "<input type=\"hidden\" name=\"authenticity_token\" value=\"" + token + "\" />\n</form>\n");
             return;

@@ -51,11 +51,32 @@ namespace MLSSatelliteWVMRLibrary.Tests
                 List<HDF5Helper.CompoundDatatypeMember> table = HDF5Helper.ReadCompoundType(file, "table");
                 Assert.Equal(new object[] { 7, -3 }, table[HDF5Helper.ColIndexOf("id", table)].Value);
                 Assert.Equal(new object[] { 1.5f, 2.25f }, table[HDF5Helper.ColIndexOf("value", table)].Value);
-                Assert.Equal(new[] { "alpha", "beta" }, table[HDF5Helper.ColIndexOf("name", table)].Value.Select(v => ((string)v).TrimEnd('\0')));
+                Assert.Equal(new object[] { "alpha", "beta" }, table[HDF5Helper.ColIndexOf("name", table)].Value);
                 Assert.Equal(-1, HDF5Helper.ColIndexOf("missing", table));
 
                 Assert.Throws<Exception>(() => HDF5Helper.ReadDatasetAs1DDoubleList(file, "int1d"));
                 Assert.Throws<Exception>(() => HDF5Helper.ReadDatasetAs2DDoubleList(file, "double1d"));
+                return 0;
+            });
+        }
+
+        [Fact]
+        public void HDF5HelperThrowsWhenTheDataCannotBeRead()
+        {
+            string path = Path.Combine(folder, "external.h5");
+            string[] external = { Path.Combine(folder, "float2d.raw"), Path.Combine(folder, "table.raw") };
+            Hdf5Writer.Create(path, file =>
+            {
+                Hdf5Writer.Dataset(file, "float2d", Hdf5Writer.Float, Hdf5Writer.StoredIn(external[0]), new float[,] { { 1, 2 } });
+                Hdf5Writer.CompoundTable(file, "table", new byte[16], 1, Hdf5Writer.StoredIn(external[1]));
+            });
+            Array.ForEach(external, File.Delete);
+
+            WithFile(path, file =>
+            {
+                Assert.Throws<Exception>(() => HDF5Helper.ReadDatasetAs2DDoubleList(file, "float2d"));
+                Assert.Throws<Exception>(() => HDF5Helper.ReadDatasetAs1DDoubleList(file, "float2d"));
+                Assert.Throws<Exception>(() => HDF5Helper.ReadCompoundType(file, "table"));
                 return 0;
             });
         }
@@ -207,7 +228,7 @@ namespace MLSSatelliteWVMRLibrary.Tests
             {
                 (MLSDataType.H2O, 250e6, 6, 54, true),          // 0.002 to 317 hPa
                 (MLSDataType.O3, 250e6, 7, 54, true),           // 0.02 to 262 hPa
-                (MLSDataType.SO2, 250e10, 8, 24, false),        // 10 to 216 hPa
+                (MLSDataType.SO2, 250e9, 8, 24, false),         // ppbv, 10 to 216 hPa
                 (MLSDataType.Temperature, 250 - 273.15, 7, 54, true),
             })
             {

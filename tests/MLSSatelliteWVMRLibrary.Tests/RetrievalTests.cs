@@ -31,22 +31,22 @@ namespace MLSSatelliteWVMRLibrary.Tests
         }
 
         private MLSRetrieval Retrieve(DateTime start, DateTime end, double lat, double lon, MLSRetrieval.MLSDataServer server,
-            string username = null, SecureString password = null)
+            string username = null, SecureString password = null, MLSDataType dataType = MLSDataType.H2O)
         {
             MLSRetrieval retrieval = NewRetrieval();
-            retrieval.StartMLSDownloading(start, end, lat, lon, 5, 5, MLSDataType.H2O, MLSVersion.V4, server, username, password);
+            retrieval.StartMLSDownloading(start, end, lat, lon, 5, 5, dataType, MLSVersion.V4, server, username, password);
             retrieval.WaitOnMLSDownloadFinishing();
             Assert.True(retrieval.IsMLSDownloadingFinished());
             return retrieval;
         }
 
-        private static string FileName(DateTime day) => "MLS-Aura_L2GP-H2O_v04-23-c01_" + day.Year + "d" + day.DayOfYear.ToString("d3") + ".he5";
+        private static string FileName(DateTime day, string type = "H2O") => "MLS-Aura_L2GP-" + type + "_v04-23-c01_" + day.Year + "d" + day.DayOfYear.ToString("d3") + ".he5";
 
-        private static void PublishAVDC(DateTime day, Swath swath)
+        private static void PublishAVDC(DateTime day, Swath swath, string type = "H2O")
         {
-            string folder = Path.Combine(Data, "avdc.gsfc.nasa.gov/pub/data/satellite/Aura/MLS/V04/L2GP/H2O", day.Year.ToString());
+            string folder = Path.Combine(Data, "avdc.gsfc.nasa.gov/pub/data/satellite/Aura/MLS/V04/L2GP/" + type, day.Year.ToString());
             Directory.CreateDirectory(folder);
-            swath.WriteHe5(Path.Combine(folder, FileName(day)));
+            swath.WriteHe5(Path.Combine(folder, FileName(day, type)), type);
         }
 
         private static void PublishOPeNDAP(string host, string directory, params (DateTime day, Swath swath)[] days)
@@ -92,6 +92,11 @@ namespace MLSSatelliteWVMRLibrary.Tests
             PublishAVDC(time, swath);
 
             AssertMedianOfTheThreeNearProfiles(Retrieve(time.AddHours(-2), time.AddHours(2), 41, -104, MLSRetrieval.MLSDataServer.avdcHDF5));
+
+            // SO2 comes in ppbv: 1e-6 mole fraction is 1000 ppbv.
+            PublishAVDC(time, new Swath(1, time, 40, -105), "SO2");
+            MLSRetrieval so2 = Retrieve(time, time, 40, -105, MLSRetrieval.MLSDataServer.avdcHDF5, dataType: MLSDataType.SO2);
+            Assert.Equal(1000, so2.MLSData.MLSProfileList.Single().ValueList[10], 4);
             Assert.Empty(errors);
         }
 
@@ -200,10 +205,13 @@ namespace MLSSatelliteWVMRLibrary.Tests
         }
 
         [Fact]
-        public void EarthdataSignInLeavesTheSessionCookie()
+        public void EarthdataSignInThrowsWhenRefusedAndIsTriedAgainOnTheNextCall()
         {
+            Assert.Throws<Exception>(() => CookieAwareWebClient.Instance.LogIntoNASAEarthdataIfNecessary("user", new SecureString()));
+            int cookiesOfTheRefusedSignIn = CookieAwareWebClient.Instance.NumCookies;
+
             CookieAwareWebClient.Instance.LogIntoNASAEarthdataIfNecessary("user", Password());
-            Assert.True(CookieAwareWebClient.Instance.NumCookies > 0);
+            Assert.True(CookieAwareWebClient.Instance.NumCookies > cookiesOfTheRefusedSignIn);
         }
     }
 }

@@ -32,12 +32,24 @@ namespace MLSSatelliteWVMRLibrary.Tests
         [DllImport(Lib)] private static extern long H5Tcopy(long type);
         [DllImport(Lib)] private static extern int H5Tset_size(long type, IntPtr size);
         [DllImport(Lib)] private static extern int H5Tclose(long type);
+        [DllImport(Lib)] private static extern long H5Pcreate(long cls);
+        [DllImport(Lib)] private static extern int H5Pset_external(long plist, string name, long offset, ulong size);
 
-        public static long NativeType(string name)
+        public static long NativeType(string name) => Global("H5T_" + name + "_g");
+
+        private static long Global(string name)
         {
             H5open();
             IntPtr library = NativeLibrary.Load(Lib, typeof(Hdf5Writer).Assembly, null);
-            return Marshal.ReadInt64(NativeLibrary.GetExport(library, "H5T_" + name + "_g"));
+            return Marshal.ReadInt64(NativeLibrary.GetExport(library, name));
+        }
+
+        /// <summary>Creation properties that keep a dataset's raw data in the file external, outside the HDF5 file.</summary>
+        public static long StoredIn(string external)
+        {
+            long dcpl = H5Pcreate(Global("H5P_CLS_DATASET_CREATE_ID_g"));
+            H5Pset_external(dcpl, external, 0, 1 << 20);
+            return dcpl;
         }
         public static long Float => NativeType("NATIVE_FLOAT");
         public static long Double => NativeType("NATIVE_DOUBLE");
@@ -59,11 +71,13 @@ namespace MLSSatelliteWVMRLibrary.Tests
         }
 
         /// <summary>Writes an array of any rank, or raw rows of a given type when dims are given.</summary>
-        public static void Dataset(long file, string path, long type, Array data, params ulong[] dims)
+        public static void Dataset(long file, string path, long type, Array data, params ulong[] dims) => Dataset(file, path, type, 0, data, dims);
+
+        public static void Dataset(long file, string path, long type, long dcpl, Array data, params ulong[] dims)
         {
             if (dims.Length == 0) { dims = Enumerable.Range(0, data.Rank).Select(d => (ulong)data.GetLength(d)).ToArray(); }
             long space = H5Screate_simple(dims.Length, dims, null);
-            long dset = H5Dcreate2(file, path, type, space, 0, 0, 0);
+            long dset = H5Dcreate2(file, path, type, space, 0, dcpl, 0);
             Assert.True(dset >= 0, path);
             GCHandle handle = GCHandle.Alloc(data, GCHandleType.Pinned);
             Assert.True(H5Dwrite(dset, type, 0, 0, 0, handle.AddrOfPinnedObject()) >= 0);
@@ -73,7 +87,7 @@ namespace MLSSatelliteWVMRLibrary.Tests
         }
 
         /// <summary>A compound row of int "id" at 0, float "value" at 4 and a fixed 8-byte string "name" at 8.</summary>
-        public static void CompoundTable(long file, string path, byte[] rows, ulong rowCount)
+        public static void CompoundTable(long file, string path, byte[] rows, ulong rowCount, long dcpl = 0)
         {
             long text = H5Tcopy(NativeType("C_S1"));
             H5Tset_size(text, (IntPtr)8);
@@ -81,7 +95,7 @@ namespace MLSSatelliteWVMRLibrary.Tests
             H5Tinsert(type, "id", (IntPtr)0, Int);
             H5Tinsert(type, "value", (IntPtr)4, Float);
             H5Tinsert(type, "name", (IntPtr)8, text);
-            Dataset(file, path, type, rows, rowCount);
+            Dataset(file, path, type, dcpl, rows, rowCount);
             H5Tclose(type);
             H5Tclose(text);
         }

@@ -34,6 +34,11 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
         private CookieContainer cookieContainer = new CookieContainer();
 
         /// <summary>
+        /// Set once the sign-in post has been accepted
+        /// </summary>
+        private bool loggedIn = false;
+
+        /// <summary>
         /// Constructor
         /// </summary>
         private CookieAwareWebClient() { }
@@ -122,9 +127,9 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
         /// <param name="earthdataPassword"></param>
         public void LogIntoNASAEarthdataIfNecessary( string earthdataUsername, SecureString earthdataPassword )
         {
-            // An empty cookie container is taken as "not signed in"; any cookie at all, from any
-            // site, skips the sign-in.
-            if( NumCookies <= 0 ) //not logged in
+            // Sign-in is tried until a post is accepted; cookies left by the home page or by a
+            // refused attempt do not count. A refusal (an error status) throws.
+            if( !loggedIn ) //not logged in
             {
                 try
                 {
@@ -147,6 +152,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                     // The token scraped from the home page has to be posted together with the
                     // credentials, so the page must be fetched first.
                     UploadValues(loginActionUrl, values);
+                    loggedIn = true;
                     Thread.Sleep(50);
                 }
                 catch( Exception ex )

@@ -328,7 +328,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
             ThreddsDatasetInfo threddsDataset = new ThreddsDatasetInfo();
 
-            XmlTextReader xmlTextReader = new XmlTextReader(url);
+            using XmlTextReader xmlTextReader = new XmlTextReader(url);
             xmlTextReader.DtdProcessing = DtdProcessing.Ignore;
             XmlDocument xmlDocument = new XmlDocument();
             // A null resolver together with ignored DTDs keeps the loader from fetching external
@@ -367,9 +367,9 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
             // Timeout is in milliseconds, so 300000 is 5 minutes.
             webRequest.Timeout = 300000;
             webRequest.Proxy = null;   //We may need to setup a proxy if you leave null (which might be needed in an office env).  Using null, in a office env, can cause massive delays (10 seconds Google resolution).
-            HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+            using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
 
-            StreamReader reader = new StreamReader(webResponse.GetResponseStream());
+            using StreamReader reader = new StreamReader(webResponse.GetResponseStream());
             char[] delim = new char[1] { ',' };
 
             Dictionary<string, List<double>> responses = new Dictionary<string, List<double>>();

@@ -101,8 +101,8 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                 // milliseconds, so 20000 is 20 s.
                 httpWebRequest.Proxy = null;
                 httpWebRequest.Timeout = 20000;
-                HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream());
+                using HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                using StreamReader sr = new StreamReader(httpWebResponse.GetResponseStream());
                 while (!sr.EndOfStream)
                 {
                     string line = sr.ReadLine();
@@ -272,6 +272,8 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
             {
                 // Only the message is reported here; the stack trace is not.
                 ReportError("Error downloading MLS data from AVDC (HDF) for day " + mlsDayOfYear, ex.Message);
+                // Closing the library also closes the file and dataset a failed read left open.
+                H5.Close();
 
                 l2gpValueList = new List<List<double>>();
                 timeList = new List<DateTime>();

@@ -121,7 +121,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                     // Make sure we've got valid location info
                     if (double.IsNaN(latitudeList[i]) || Math.Abs(centerLatitude - latitudeList[i]) > latThreshold) continue;
-                    if (double.IsNaN(longitudeList[i]) || Math.Abs(centerLongitude - longitudeList[i]) > lonThreshold) continue;
+                    if (double.IsNaN(longitudeList[i]) || Math.Abs(MLSScreener.AngleDifference(centerLongitude, longitudeList[i])) > lonThreshold) continue;
 
                     // Check status field
                     if ((int)statusList[i] % 2 != 0) continue;
@@ -194,8 +194,8 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                             }
                             else if (mlsDataType == MLSDataType.SO2)
                             {
-                                // SO2 is multiplied by 1e10. A value of 2e-10 becomes 2.
-                                originalValueList[i] *= 10000000000;
+                                // SO2 is converted to ppbv. A value of 2e-9 becomes 2.
+                                originalValueList[i] *= 1000000000;
                             }
                             else
                             {

@@ -376,6 +376,8 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 			catch(Exception ex)
 			{
 				ReportError("Error downloading Near-Real-Time MLS data", ex.Message);
+                // Closing the library also closes the file and dataset a failed read left open.
+                H5.Close();
                 l2gpValueList  = new List<List<double>>();
                 timeList        = new List<DateTime>();
                 latitudeList    = new List<double>();

@@ -78,11 +78,13 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
             // decide how many profiles and levels there are.
             int nTimes = (int)HDF.PInvoke.H5S.get_simple_extent_npoints( nTimesDataSpace );
             HDF.PInvoke.H5D.close( nTimesDataset );
+            HDF.PInvoke.H5S.close( nTimesDataSpace );
 
             long nLevelsDataset = HDF.PInvoke.H5D.open( file, "/HDFEOS/SWATHS/" + mlsDataTypeString + "/" + "nLevels", HDF.PInvoke.H5P.DEFAULT );
             long nLevelsDataSpace = HDF.PInvoke.H5D.get_space( nLevelsDataset );
             int nLevels = (int)HDF.PInvoke.H5S.get_simple_extent_npoints( nLevelsDataSpace );
             HDF.PInvoke.H5D.close( nLevelsDataset );
+            HDF.PInvoke.H5S.close( nLevelsDataSpace );
 
             List<double> latitudeList = HDF5Helper.ReadDatasetAs1DDoubleList(file, "/HDFEOS/SWATHS/" + mlsDataTypeString + "/" + "Geolocation Fields/" + field_latitude);
             mlsRawData.latitudeList.AddRange( latitudeList );
@@ -196,11 +198,13 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                 long nTimesDataSpace = HDF.PInvoke.H5D.get_space( nTimesDataset );
                 int nTimes = (int)HDF.PInvoke.H5S.get_simple_extent_npoints( nTimesDataSpace );
                 HDF.PInvoke.H5D.close( nTimesDataset );
+                HDF.PInvoke.H5S.close( nTimesDataSpace );
 
                 long nLevelsDataset = HDF.PInvoke.H5D.open( file, "/HDFEOS/SWATHS/" + mlsDataTypeString + "/" + "nLevels", HDF.PInvoke.H5P.DEFAULT );
                 long nLevelsDataSpace = HDF.PInvoke.H5D.get_space( nLevelsDataset );
                 int nLevels = (int)HDF.PInvoke.H5S.get_simple_extent_npoints( nLevelsDataSpace );
                 HDF.PInvoke.H5D.close( nLevelsDataset );
+                HDF.PInvoke.H5S.close( nLevelsDataSpace );
 
                 List<double> latitudeList = HDF5Helper.ReadDatasetAs1DDoubleList(file, "/HDFEOS/SWATHS/" + mlsDataTypeString + "/" + "Geolocation Fields/" + field_latitude);
                 mlsRawData.latitudeList.AddRange( latitudeList );
@@ -241,6 +245,8 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
             catch( Exception ex )
             {
                 ReportError( "Error parsing MLS data from file: " + fn, ex.Message );
+                // Closing the library also closes the file and dataset a failed read left open.
+                HDF.PInvoke.H5.close();
                 // The empty result has default version and type; appending it copies those
                 // defaults onto the accumulated data.
                 mlsRawData = new MLSRawData();

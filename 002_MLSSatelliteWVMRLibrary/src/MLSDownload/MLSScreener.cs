@@ -232,13 +232,13 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                     pressureGood.Add( true );
                     mlsValue.Add( mlsData.l2gpValueList[timeIndex][pres] );
 
-                    //convert temperature to C from K, and humidity/ozone from mole fraction to ppm
+                    //convert temperature to C from K, SO2 from mole fraction to ppb, and humidity/ozone to ppm
                     if( !Double.IsNaN( mlsValue[pres] ) )
                     {
                         if( mlsData.mlsDataType == MLSDataType.Temperature )
                             mlsValue[pres] -= 273.15;
                         else if( mlsData.mlsDataType == MLSDataType.SO2 )
-                            mlsValue[pres] *= 1.0e10;
+                            mlsValue[pres] *= 1.0e9;
                         else
                             mlsValue[pres] *= 1.0e6;
                     }
