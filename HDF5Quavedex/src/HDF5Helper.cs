@@ -74,12 +74,12 @@ namespace HDF5Quavedex
 			{
 				throw new Exception("Invalid datatype ID");
 			}
-			var class2 = H5T.get_class(type_id);
-			if (class2 != H5T.class_t.FLOAT)
+			var typeClass = H5T.get_class(type_id);
+			if (typeClass != H5T.class_t.FLOAT)
 			{
 				H5T.close(type_id);
 				H5S.close(space_id);
-				throw new Exception("Only float or double hdf types supported, instead this type class is " + class2.ToString());
+				throw new Exception("Only float or double hdf types supported, instead this type class is " + typeClass.ToString());
 			}
 			var bytesPerPoint = (long)H5T.get_size(type_id);
 			var totalBytesDataset = bytesPerPoint * numDatasetPointsTotal2D;
@@ -170,11 +170,11 @@ namespace HDF5Quavedex
 			{
 				throw new Exception("Invalid datatype ID");
 			}
-			var class2 = H5T.get_class(type_id);
+			var typeClass = H5T.get_class(type_id);
 			H5T.close(type_id);
-			if (class2 != H5T.class_t.FLOAT)
+			if (typeClass != H5T.class_t.FLOAT)
 			{
-				throw new Exception("Only float or double hdf types supported, instead this type class is " + class2.ToString());
+				throw new Exception("Only float or double hdf types supported, instead this type class is " + typeClass.ToString());
 			}
 			byte[] data = ReadDatasetByteArray(datasetID, out long numDatasetPointsTotal, out long bytesPerPoint);
 
@@ -233,11 +233,11 @@ namespace HDF5Quavedex
 			{
 				throw new Exception("Invalid datatype ID");
 			}
-			var class2 = H5T.get_class(type_id);
+			var typeClass = H5T.get_class(type_id);
 			H5T.close(type_id);
-			if (class2 != H5T.class_t.INTEGER)
+			if (typeClass != H5T.class_t.INTEGER)
 			{
-				throw new Exception("Only int hdf types supported, instead this type class is " + class2.ToString());
+				throw new Exception("Only int hdf types supported, instead this type class is " + typeClass.ToString());
 			}
 			byte[] data = ReadDatasetByteArray(datasetID, out long numDatasetPointsTotal, out long bytesPerPoint);
 
@@ -381,10 +381,10 @@ namespace HDF5Quavedex
 			{
 				throw new Exception("Invalid datatype ID");
 			}
-			var class2 = H5T.get_class(type_id);
-			if (class2 != H5T.class_t.COMPOUND)
+			var typeClass = H5T.get_class(type_id);
+			if (typeClass != H5T.class_t.COMPOUND)
 			{
-				throw new Exception("Expecting compound class, instead it is: " + class2.ToString());
+				throw new Exception("Expecting compound class, instead it is: " + typeClass.ToString());
 			}
 
 			//Get member info
@@ -529,14 +529,14 @@ namespace HDF5Quavedex
 
 		public static int ColIndexOf(string name, List<CompoundDatatypeMember> memberList)
 		{
-			var memberIndexList = memberList.Select(m => m.Name).ToList();
-			if(memberIndexList.Count == 0)
+			var memberNameList = memberList.Select(m => m.Name).ToList();
+			if(memberNameList.Count == 0)
 			{
 				throw new Exception("No members found for column index");
 			}
 			// The result is -1 when no member has this name. Comparison is ordinal and
 			// case-sensitive, and with duplicate names the first one wins.
-			return memberIndexList.IndexOf(name); 
+			return memberNameList.IndexOf(name); 
 		}
 	}
 }

@@ -57,9 +57,9 @@ namespace MLSSatelliteWVMRLibrary
             // The header is located purely by line position: seven lines are skipped, the eighth
             // must split into exactly three tokens, and the second token is the level count.
             for (int i = 0; i < 7; i++) { sr.ReadLine(); }
-            string[] sself = sr.ReadLine().Split(sep, StringSplitOptions.RemoveEmptyEntries);
-            if(sself.Length!=3) { throw new Exception("Unexpected kernel format while reading number of pressure levels in: "+filename); }
-            double numlines = double.Parse(sself[1]);
+            string[] levelCountTokens = sr.ReadLine().Split(sep, StringSplitOptions.RemoveEmptyEntries);
+            if(levelCountTokens.Length!=3) { throw new Exception("Unexpected kernel format while reading number of pressure levels in: "+filename); }
+            double numlines = double.Parse(levelCountTokens[1]);
             sr.ReadLine();
             // Levels are wrapped six to a line, so 55 levels take ceil(55/6) = 10 lines. Each
             // kernel row is read with the same line count.

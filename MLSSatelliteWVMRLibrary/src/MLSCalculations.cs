@@ -189,7 +189,7 @@ namespace MLSSatelliteWVMRLibrary
         private static DenseMatrix GetETA(double[] zBasis, double[] zGrid) //eta represents dy/dz (for a given layer) or how much the mixing ratio value for a layer changes
                                                                            //if the altitude for that layer is off a little bit
         {
-            DenseMatrix temp = null;
+            DenseMatrix eta = null;
             
             int zOutSize = zGrid.Length;
             int zBasisSize = zBasis.Length;
@@ -198,17 +198,17 @@ namespace MLSSatelliteWVMRLibrary
                 DenseMatrix _zBasis = new DenseMatrix(zBasisSize, 1, zBasis);
                 DenseMatrix _zOut = new DenseMatrix(zOutSize, 1, zGrid);
 
-                DenseMatrix dummy1 = (DenseMatrix)(CreateMatrix.Dense<double>(zBasisSize, 1, 1) * _zOut.Transpose());
-                DenseMatrix dummy2 = (DenseMatrix)CreateMatrix.Dense<double>(zOutSize, 1, 1);
+                DenseMatrix gridByRow = (DenseMatrix)(CreateMatrix.Dense<double>(zBasisSize, 1, 1) * _zOut.Transpose());
+                DenseMatrix onesColumn = (DenseMatrix)CreateMatrix.Dense<double>(zOutSize, 1, 1);
                 // The rotations wrap around at the ends, so the first and last rows hold
                 // meaningless neighbours; they are rebuilt below as one-sided ramps.
-                DenseMatrix dummy3 = (DenseMatrix)(new DenseMatrix(zBasisSize, 1, Shift(zBasis, 1).ToArray()) * dummy2.Transpose()); // shift z_basis to the right
-                DenseMatrix dummy4 = (DenseMatrix)(_zBasis * dummy2.Transpose());
-                DenseMatrix dummy5 = (DenseMatrix)(new DenseMatrix(zBasisSize, 1, Shift(zBasis, -1).ToArray()) * dummy2.Transpose());// shift z_basis to the left
+                DenseMatrix previousBasis = (DenseMatrix)(new DenseMatrix(zBasisSize, 1, Shift(zBasis, 1).ToArray()) * onesColumn.Transpose()); // shift z_basis to the right
+                DenseMatrix currentBasis = (DenseMatrix)(_zBasis * onesColumn.Transpose());
+                DenseMatrix nextBasis = (DenseMatrix)(new DenseMatrix(zBasisSize, 1, Shift(zBasis, -1).ToArray()) * onesColumn.Transpose());// shift z_basis to the left
 
-                DenseMatrix dummy6 = (DenseMatrix)((dummy1 - dummy3).PointwiseDivide(dummy4 - dummy3));
-                DenseMatrix dummy7 = (DenseMatrix)((dummy1 - dummy4).PointwiseDivide(dummy5 - dummy4));
-                DenseMatrix tempBuilder = ApplyMinimumThreshold(dummy6, 0) - ApplyMinimumThreshold(PointwiseAdd(dummy6, -1), 0) - ApplyMinimumThreshold(dummy7, 0) + ApplyMinimumThreshold(PointwiseAdd(dummy7, -1), 0);
+                DenseMatrix risingEdge = (DenseMatrix)((gridByRow - previousBasis).PointwiseDivide(currentBasis - previousBasis));
+                DenseMatrix fallingEdge = (DenseMatrix)((gridByRow - currentBasis).PointwiseDivide(nextBasis - currentBasis));
+                DenseMatrix tempBuilder = ApplyMinimumThreshold(risingEdge, 0) - ApplyMinimumThreshold(PointwiseAdd(risingEdge, -1), 0) - ApplyMinimumThreshold(fallingEdge, 0) + ApplyMinimumThreshold(PointwiseAdd(fallingEdge, -1), 0);
                 
                 //Exceptional Cases; start here
                 tempBuilder.SetRow(0, (ApplyMinimumThreshold((DenseMatrix)(SubtractMatrixFromValue(zBasis[1], _zOut).PointwiseDivide(MathNet.Numerics.LinearAlgebra.CreateMatrix.Dense<double>(_zOut.RowCount, _zOut.ColumnCount, zBasis[1] - zBasis[0]))), 0) -
@@ -216,19 +216,19 @@ namespace MLSSatelliteWVMRLibrary
 
                 DenseMatrix tempMatrix = PointwiseAdd(_zOut, (-1) * zBasis[zBasisSize - 2]);
                 DenseMatrix tempMatrix2 = DenseMatrix.OfMatrix(tempMatrix);
-                double temp2 = zBasis[zBasisSize - 1] - zBasis[zBasisSize - 2];
-                tempBuilder.SetRow(tempBuilder.RowCount - 1, (ApplyMinimumThreshold((DenseMatrix)(tempMatrix.PointwiseDivide(MathNet.Numerics.LinearAlgebra.CreateMatrix.Dense<double>(tempMatrix.RowCount, tempMatrix.ColumnCount, temp2))), 0) - 
-                    ApplyMinimumThreshold(PointwiseAdd((DenseMatrix)(tempMatrix2.PointwiseDivide(MathNet.Numerics.LinearAlgebra.CreateMatrix.Dense<double>(tempMatrix2.RowCount, tempMatrix2.ColumnCount, temp2))), -1), 0)).Column(0).ToArray());
+                double lastSpacing = zBasis[zBasisSize - 1] - zBasis[zBasisSize - 2];
+                tempBuilder.SetRow(tempBuilder.RowCount - 1, (ApplyMinimumThreshold((DenseMatrix)(tempMatrix.PointwiseDivide(MathNet.Numerics.LinearAlgebra.CreateMatrix.Dense<double>(tempMatrix.RowCount, tempMatrix.ColumnCount, lastSpacing))), 0) - 
+                    ApplyMinimumThreshold(PointwiseAdd((DenseMatrix)(tempMatrix2.PointwiseDivide(MathNet.Numerics.LinearAlgebra.CreateMatrix.Dense<double>(tempMatrix2.RowCount, tempMatrix2.ColumnCount, lastSpacing))), -1), 0)).Column(0).ToArray());
                 //Exceptional cases; stop here
 
-                temp = tempBuilder;
+                eta = tempBuilder;
             }else{
                 // With only one output level, every input point gets a weight of 1, so the
                 // least-squares result is just the mean.
-                temp = (DenseMatrix)MathNet.Numerics.LinearAlgebra.CreateMatrix.Dense<double>(1, zOutSize, 1);
+                eta = (DenseMatrix)MathNet.Numerics.LinearAlgebra.CreateMatrix.Dense<double>(1, zOutSize, 1);
             }
           
-            return temp;
+            return eta;
         }
     }
 }

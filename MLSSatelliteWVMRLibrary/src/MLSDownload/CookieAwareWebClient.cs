@@ -137,12 +137,12 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                     var loginUrl = "https://urs.earthdata.nasa.gov/home";
                     var html = DownloadString(loginUrl);
                     var match = "name=\"authenticity_token\" value=\"";
-                    // If the marker is absent, IndexOf gives -1 and index1 becomes the marker
+                    // If the marker is absent, IndexOf gives -1 and tokenStart becomes the marker
                     // length minus one, so the Substring yields a wrong token or throws; either
                     // way the catch below turns it into a sign-in error.
-                    var index1 = html.IndexOf(match) + match.Length;
-                    var index2 = html.IndexOf("\" />", index1);
-                    var authenticityToken = html.Substring(index1, index2 - index1);
+                    var tokenStart = html.IndexOf(match) + match.Length;
+                    var tokenEnd = html.IndexOf("\" />", tokenStart);
+                    var authenticityToken = html.Substring(tokenStart, tokenEnd - tokenStart);
 
                     var values = new NameValueCollection();
                     values.Add("authenticity_token", authenticityToken);

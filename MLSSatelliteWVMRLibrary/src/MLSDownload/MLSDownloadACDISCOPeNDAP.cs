@@ -160,14 +160,14 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                 //Find the one we need - the one that matches the flight data (year and day of year)
                 string flightDateSearchStr = String.Format("{0:d4}d{1:d3}", mlsYear, mlsDayOfYear);
-                int matchingDayatasetIDIndex = catalogDatasetInfo.datasetIDs.FindIndex(y => y.Contains(flightDateSearchStr));
-                if (matchingDayatasetIDIndex < 0)
+                int matchingDayDatasetIDIndex = catalogDatasetInfo.datasetIDs.FindIndex(y => y.Contains(flightDateSearchStr));
+                if (matchingDayDatasetIDIndex < 0)
                 {
                     throw new Exception("Could not locate MLS dataset matching the flight date");
                 }
 
                 //Get the entire array back as the comma separated values (ASCII GDS format) - much smaller than HDF5 format (really, really small comparatively (like 300KB(GDS),vs 20MB(HDF5)
-                string urlStr = String.Format(opendapServer + catalogDatasetInfo.datasetIDs[matchingDayatasetIDIndex] + ".ascii");
+                string urlStr = String.Format(opendapServer + catalogDatasetInfo.datasetIDs[matchingDayDatasetIDIndex] + ".ascii");
                 //Constraints
                 string constraintStr = "?" + valueStr + "," + timeStr + "," + latitudeStr + "," + longitudeStr + "," + pressureStr + "," +
                                         statusStr + "," + qualityStr + "," + convergenceStr + "," + precisionStr;

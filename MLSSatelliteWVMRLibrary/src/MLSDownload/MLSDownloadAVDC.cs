@@ -234,35 +234,35 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                 // Status
                 dataSetId = H5D.open(fileId, "/HDFEOS/SWATHS/" + dataFieldName + "/Data Fields/" + statusName);
-                int[] _qualityArr = new int[_nTimes];
-                H5D.read(dataSetId, new H5DataTypeId(H5T.H5Type.NATIVE_INT), new H5Array<int>(_qualityArr));
+                int[] _statusArr = new int[_nTimes];
+                H5D.read(dataSetId, new H5DataTypeId(H5T.H5Type.NATIVE_INT), new H5Array<int>(_statusArr));
                 H5D.close(dataSetId);
                 // Status is read as integers but returned as doubles, so that all the per-profile
                 // lists share a single type.
-                statusList = new List<double>(Array.ConvertAll(_qualityArr, x => (double)x));
+                statusList = new List<double>(Array.ConvertAll(_statusArr, x => (double)x));
 
                 // Quality
                 dataSetId = H5D.open(fileId, "/HDFEOS/SWATHS/" + dataFieldName + "/Data Fields/" + qualityName);
-                float[] _convergenceArr = new float[_nTimes];
-                H5D.read(dataSetId, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT), new H5Array<float>(_convergenceArr));
+                float[] _qualityArr = new float[_nTimes];
+                H5D.read(dataSetId, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT), new H5Array<float>(_qualityArr));
                 H5D.close(dataSetId);
-                qualityList = new List<double>(Array.ConvertAll(_convergenceArr, x => (double)x));
+                qualityList = new List<double>(Array.ConvertAll(_qualityArr, x => (double)x));
 
                 // Convergence
                 dataSetId = H5D.open(fileId, "/HDFEOS/SWATHS/" + dataFieldName + "/Data Fields/" + convergenceName);
-                float[] _valueArr = new float[_nTimes];
-                H5D.read(dataSetId, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT), new H5Array<float>(_valueArr));
+                float[] _convergenceArr = new float[_nTimes];
+                H5D.read(dataSetId, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT), new H5Array<float>(_convergenceArr));
                 H5D.close(dataSetId);
-                convergenceList = new List<double>(Array.ConvertAll(_valueArr, x => (double)x));
+                convergenceList = new List<double>(Array.ConvertAll(_convergenceArr, x => (double)x));
 
                 // Value
                 dataSetId = H5D.open(fileId, "/HDFEOS/SWATHS/" + dataFieldName + "/Data Fields/" + valueName);
-                float[,] _precision2Arr = new float[_nTimes, _nLevels];
-                H5D.read(dataSetId, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT), new H5Array<float>(_precision2Arr));
+                float[,] _valueArr = new float[_nTimes, _nLevels];
+                H5D.read(dataSetId, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT), new H5Array<float>(_valueArr));
                 H5D.close(dataSetId);
                 // l2gpValueList[profile][level] lines up with pressureList[level] and
                 // precisionList[profile][level].
-                l2gpValueList = Array2DToList(_precision2Arr);
+                l2gpValueList = Array2DToList(_valueArr);
 
 
                 H5F.close(fileId);

@@ -220,17 +220,17 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                         }
                     }
 
-                    // The near-real-time data is the only source built with useRevised3 set to
+                    // The near-real-time data is the only source built with areDataFinal set to
                     // false.
-                    bool useRevised3 = true;
+                    bool areDataFinal = true;
                     if (mlsDataServer == MLSRetrieval.MLSDataServer.nearRealTime)
                     {
-                        useRevised3 = false;
+                        areDataFinal = false;
                     }
 
                     MLSProfile mlsProfile = new MLSProfile(pressureList, originalValueList, originalValuePassesBasicTestList,
                         l2gpPrecisionList, latitudeList[goodIndex], longitudeList[goodIndex], timeList[goodIndex], mlsDataType, mlsVersion,
-                        statusMessageList, useRevised3);
+                        statusMessageList, areDataFinal);
 
                     // Add it to the list
                     mlsProfileList.Add(mlsProfile);

@@ -93,8 +93,8 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                 // Get the list of date folders (days of the year).
                 
-                string mlsDataTypeString = string.Format("{0:d4}", mlsYear);  // 4 digit year, e.g. 2012
-                string mlsDataDirString  = string.Format("{0:d3}", mlsDayOfYear); // 3 digit day of year, e.g. 175
+                string mlsYearString = string.Format("{0:d4}", mlsYear);  // 4 digit year, e.g. 2012
+                string mlsDayOfYearString = string.Format("{0:d3}", mlsDayOfYear); // 3 digit day of year, e.g. 175
 
                 string ftpTypeDirectory = "";
 
@@ -117,7 +117,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                 List<int> dayFolders = new List<int>();
 
                 string yearFolderWebsite = client.DownloadString("http://discnrt1.gesdisc.eosdis.nasa.gov/data/Aura_MLS_NRT/" + 
-                                                                 ftpTypeDirectory + "/" + mlsDataTypeString + "/");
+                                                                 ftpTypeDirectory + "/" + mlsYearString + "/");
                 
                 string netLoc = "<img src=\"/icons/folder.gif\" alt=\"[DIR]\"></a></td><td><a href=\"";
 
@@ -186,7 +186,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                 // Get the list of data files for this day.
                 
                 string dayFolderWebsite = client.DownloadString("http://discnrt1.gesdisc.eosdis.nasa.gov/data/Aura_MLS_NRT/" +
-                                                                 ftpTypeDirectory + "/" + mlsDataTypeString + "/" + mlsDataDirString + "/");
+                                                                 ftpTypeDirectory + "/" + mlsYearString + "/" + mlsDayOfYearString + "/");
 
                 List<String> ftpFileList = new List<string>();
 
@@ -224,7 +224,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                         }
                         Thread.Sleep(20);
                         client.DownloadFile("http://discnrt1.gesdisc.eosdis.nasa.gov/data/Aura_MLS_NRT/" + ftpTypeDirectory +
-                                             "/" + mlsDataTypeString + "/" + mlsDataDirString + "/" + ftpFile, fileLoc);
+                                             "/" + mlsYearString + "/" + mlsDayOfYearString + "/" + ftpFile, fileLoc);
                     }
 
                     // Parse the file.
@@ -258,11 +258,11 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                         throw new Exception("Invalid MLS data type: " + mlsDataType.ToString());
                     }
 
-                    // Get the number of days and levels.
+                    // Get the number of times (profiles) and levels.
                     H5.Open();
                     H5FileId h5File = H5F.open(fileLoc, H5F.OpenMode.ACC_RDONLY);
                     H5DataSetId nTimesSet  = H5D.open(h5File, "/HDFEOS/SWATHS/" + dataType + "/nTimes");
-                    int numDays = H5S.getSimpleExtentNPoints( H5D.getSpace( nTimesSet ) );
+                    int numTimes = H5S.getSimpleExtentNPoints( H5D.getSpace( nTimesSet ) );
                     H5D.close(nTimesSet);
                     H5DataSetId nLevelsSet = H5D.open(h5File, "/HDFEOS/SWATHS/" + dataType + "/nLevels");
                     int numLevels = H5S.getSimpleExtentNPoints( H5D.getSpace(nLevelsSet ) );
@@ -270,7 +270,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                     // Latitude
                     H5DataSetId latSet = H5D.open(h5File, "/HDFEOS/SWATHS/" + dataType + "/Geolocation Fields/" + latitudeString);
-                    float[] latArray = new float[numDays];
+                    float[] latArray = new float[numTimes];
                     H5D.read(latSet, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT),
                              new H5Array<float>(latArray));
                     H5D.close(latSet);
@@ -278,7 +278,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                     // Longitude
                     H5DataSetId lonSet = H5D.open(h5File, "/HDFEOS/SWATHS/" + dataType + "/Geolocation Fields/" + longitudeString);
-                    float[] lonArray = new float[numDays];
+                    float[] lonArray = new float[numTimes];
                     H5D.read(lonSet, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT),
                              new H5Array<float>(lonArray));
                     H5D.close(lonSet);
@@ -286,7 +286,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                     // Time (in seconds after Jan 1 1993, so convert to DateTime)
                     H5DataSetId timeSet = H5D.open(h5File, "/HDFEOS/SWATHS/" + dataType + "/Geolocation Fields/" + timeString);
-                    double[] timeArray = new double[numDays];
+                    double[] timeArray = new double[numTimes];
                     H5D.read(timeSet, new H5DataTypeId(H5T.H5Type.NATIVE_DOUBLE),
                              new H5Array<double>(timeArray));
                     H5D.close(timeSet);
@@ -318,7 +318,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                     // Precision (not order for this)
                     H5DataSetId precisionSet = H5D.open(h5File, "/HDFEOS/SWATHS/" + dataType + "/Data Fields/" + l2GPPErrString);
-                    float[,] precisionArray = new float[numDays, numLevels];
+                    float[,] precisionArray = new float[numTimes, numLevels];
                     H5D.read(precisionSet, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT),
                              new H5Array<float>(precisionArray));
                     H5D.close(precisionSet);
@@ -326,7 +326,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                     // Status
                     H5DataSetId statusSet = H5D.open(h5File, "/HDFEOS/SWATHS/" + dataType + "/Data Fields/" + statusString);
-                    int[] statusArray = new int[numDays];
+                    int[] statusArray = new int[numTimes];
                     H5D.read(statusSet, new H5DataTypeId(H5T.H5Type.NATIVE_INT),
                              new H5Array<int>(statusArray));
                     H5D.close(statusSet);
@@ -334,7 +334,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                     // Quality
                     H5DataSetId qualitySet = H5D.open(h5File, "/HDFEOS/SWATHS/" + dataType + "/Data Fields/" + qualityString);
-                    float[] qualityArray = new float[numDays];
+                    float[] qualityArray = new float[numTimes];
                     H5D.read(qualitySet, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT),
                              new H5Array<float>(qualityArray));
                     H5D.close(qualitySet);
@@ -342,7 +342,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                     // Convergence
                     H5DataSetId convergenceSet = H5D.open(h5File, "/HDFEOS/SWATHS/" + dataType + "/Data Fields/" + convergenceString);
-                    float[] convergenceArray = new float[numDays];
+                    float[] convergenceArray = new float[numTimes];
                     H5D.read(convergenceSet, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT),
                              new H5Array<float>(convergenceArray));
                     H5D.close(convergenceSet);
@@ -350,7 +350,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
 
                     // L2GPValue
                     H5DataSetId l2GPValueSet = H5D.open(h5File, "/HDFEOS/SWATHS/" + dataType + "/Data Fields/" + l2GPValueString);
-                    float[,] l2gpValueArray = new float[numDays,numLevels];
+                    float[,] l2gpValueArray = new float[numTimes,numLevels];
                     H5D.read(l2GPValueSet, new H5DataTypeId(H5T.H5Type.NATIVE_FLOAT),
                              new H5Array<float>(l2gpValueArray));
                     H5D.close(l2GPValueSet);
