@@ -127,13 +127,11 @@ namespace HDF5Quavedex
 					// empty rows.
 					if(bytesPerPoint == 4)
 					{
-						var val = BitConverter.ToSingle(data, runningByteCount);
-						rowList.Add((double)val);
+						rowList.Add(BitConverter.ToSingle(data, runningByteCount));
 					}
 					else if(bytesPerPoint == 8)
 					{
-						var val = BitConverter.ToDouble(data, runningByteCount);
-						rowList.Add(val);
+						rowList.Add(BitConverter.ToDouble(data, runningByteCount));
 					} else
 					{
 						throw new Exception("Unrecognized hdf bytes per point: " + bytesPerPoint);
@@ -195,13 +193,11 @@ namespace HDF5Quavedex
 			{
 				if (bytesPerPoint == 4)
 				{
-					var val = BitConverter.ToSingle(data, runningByteCount);
-					res.Add((double)val);
+					res.Add(BitConverter.ToSingle(data, runningByteCount));
 				}
 				else if (bytesPerPoint == 8)
 				{
-					var val = BitConverter.ToDouble(data, runningByteCount);
-					res.Add(val);
+					res.Add(BitConverter.ToDouble(data, runningByteCount));
 				}
 				else
 				{
@@ -256,8 +252,7 @@ namespace HDF5Quavedex
 				// 32-bit value above int.MaxValue comes back negative.
 				if (bytesPerPoint == 4)
 				{
-					var val = BitConverter.ToInt32(data, runningByteCount);
-					res.Add((int)val);
+					res.Add(BitConverter.ToInt32(data, runningByteCount));
 				}
 				else
 				{
@@ -402,7 +397,6 @@ namespace HDF5Quavedex
 			var readStatus = H5D.read(datasetID, type_id, space_id, 0, 0, dataIn);
 
 			//Get name & datatype for each member
-			res = new List<CompoundDatatypeMember>();
 			for (uint i = 0; i < num_members; i++)
 			{
 				var member = new CompoundDatatypeMember();

@@ -63,7 +63,7 @@ namespace MLSSatelliteWVMRLibrary
             sr.ReadLine();
             // Levels are wrapped six to a line, so 55 levels take ceil(55/6) = 10 lines. Each
             // kernel row is read with the same line count.
-            int tlines = (int)Math.Ceiling(numlines / (double)6); //Determine how many lines it will take to read in all the pressure levels, as there are 6 columns per line in the file
+            int tlines = (int)Math.Ceiling(numlines / 6); //Determine how many lines it will take to read in all the pressure levels, as there are 6 columns per line in the file
             this.pressureLevels.Clear();
             this.kernelData.Clear();
             for (int i = 0; i < tlines; i++)

@@ -215,10 +215,9 @@ namespace MLSSatelliteWVMRLibrary
                     ApplyMinimumThreshold(PointwiseAdd((DenseMatrix)(SubtractMatrixFromValue(zBasis[1], _zOut).PointwiseDivide(MathNet.Numerics.LinearAlgebra.CreateMatrix.Dense<double>(_zOut.RowCount, _zOut.ColumnCount, zBasis[1] - zBasis[0]))), -1), 0)).Column(0).ToArray());
 
                 DenseMatrix tempMatrix = PointwiseAdd(_zOut, (-1) * zBasis[zBasisSize - 2]);
-                DenseMatrix tempMatrix2 = DenseMatrix.OfMatrix(tempMatrix);
                 double lastSpacing = zBasis[zBasisSize - 1] - zBasis[zBasisSize - 2];
                 tempBuilder.SetRow(tempBuilder.RowCount - 1, (ApplyMinimumThreshold((DenseMatrix)(tempMatrix.PointwiseDivide(MathNet.Numerics.LinearAlgebra.CreateMatrix.Dense<double>(tempMatrix.RowCount, tempMatrix.ColumnCount, lastSpacing))), 0) - 
-                    ApplyMinimumThreshold(PointwiseAdd((DenseMatrix)(tempMatrix2.PointwiseDivide(MathNet.Numerics.LinearAlgebra.CreateMatrix.Dense<double>(tempMatrix2.RowCount, tempMatrix2.ColumnCount, lastSpacing))), -1), 0)).Column(0).ToArray());
+                    ApplyMinimumThreshold(PointwiseAdd((DenseMatrix)(tempMatrix.PointwiseDivide(MathNet.Numerics.LinearAlgebra.CreateMatrix.Dense<double>(tempMatrix.RowCount, tempMatrix.ColumnCount, lastSpacing))), -1), 0)).Column(0).ToArray());
                 //Exceptional cases; stop here
 
                 eta = tempBuilder;

@@ -170,12 +170,12 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                 dataSetId = H5D.open(fileId, "/HDFEOS/SWATHS/" + dataFieldName + "/nTimes");
                 // The number of points in the dimension datasets gives the array sizes. nTimes is
                 // the number of profiles and nLevels the number of pressure levels.
-                _nTimes = (int)H5S.getSimpleExtentNPoints(H5D.getSpace(dataSetId));
+                _nTimes = H5S.getSimpleExtentNPoints(H5D.getSpace(dataSetId));
                 H5D.close(dataSetId);
 
                 int _nLevels;
                 dataSetId = H5D.open(fileId, "/HDFEOS/SWATHS/" + dataFieldName + "/nLevels");
-                _nLevels = (int)H5S.getSimpleExtentNPoints(H5D.getSpace(dataSetId));
+                _nLevels = H5S.getSimpleExtentNPoints(H5D.getSpace(dataSetId));
                 H5D.close(dataSetId);
 
                 // Latitude

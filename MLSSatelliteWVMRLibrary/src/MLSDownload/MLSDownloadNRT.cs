@@ -150,7 +150,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                         int dayFolder = int.Parse(dayFolderString);
 
                         // Add the day of the year to the list.
-                        dayFolders.Add((dayFolder));
+                        dayFolders.Add(dayFolder);
                         
                     }
                 }
@@ -179,7 +179,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                     values1.Add("password", ToInsecureString(EarthdataPassword));
 
                     string accessPoint2 = "https://urs.earthdata.nasa.gov/login";
-                    var postResponse = client.UploadValues(accessPoint2, values1);
+                    client.UploadValues(accessPoint2, values1);
 
                     Thread.Sleep(50);
                 }
@@ -298,7 +298,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                         }
                         else
                         {
-                            timeList.Add((new DateTime(1993, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddSeconds(time));
+                            timeList.Add(new DateTime(1993, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(time));
                         }
                     }
 
@@ -360,7 +360,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                     H5F.close(h5File);
                     H5.Close();
                     ++fileCount;
-                    int progress = (int)(((float)fileCount / (float)numFiles) * 100);
+                    int progress = (int)(((float)fileCount / numFiles) * 100);
                     // Tell the main GUI thread to do updating.
                     // We only need to update every 2% or so.
                     if (progress % 2 == 0)

@@ -276,7 +276,7 @@ namespace MLSSatelliteWVMRLibrary.MLSDownload
                 list.Add( new List<double>() );
                 for( int j = 0; j < cols; j++ )
                 {
-                    list[i].Add( (double)array[i, j] );
+                    list[i].Add( array[i, j] );
                 }
             }
 
