@@ -21,11 +21,3 @@ namespace QuavedexLib
 		}
 	}
 }
-
-// MLSDownloadNRT imports this namespace; a namespace reaches another assembly only through a type.
-namespace QuavedexLib.Tools
-{
-	internal static class ToolsNamespace
-	{
-	}
-}

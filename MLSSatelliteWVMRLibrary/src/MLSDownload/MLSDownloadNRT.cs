@@ -8,7 +8,6 @@ using System.Text;
 using System.Security;
 using System.Threading;
 using HDF5DotNet;
-using QuavedexLib.Tools;
 using MathNet.Numerics.LinearAlgebra.Double;
 
 namespace MLSSatelliteWVMRLibrary.MLSDownload
