@@ -82,7 +82,7 @@ namespace MLSSatelliteWVMRLibrary
         {
             return MatrixPointwise(matrix, y => Math.Exp(y));
         }
-        private static double[] NegLot10Vector(double[] data)
+        private static double[] NegLog10Vector(double[] data)
         {
             return ArrayPointwise(data, y => (-1) * Math.Log(y, 10));
         }
@@ -152,7 +152,7 @@ namespace MLSSatelliteWVMRLibrary
 
             // Square sub-block: rows and columns both cover the matched levels.
             DenseMatrix subak = (DenseMatrix)ak.SubMatrix(start, count, start, count); // row offset, row count, col offset, col count             
-            return MatrixEXP(GetCoeffs(NegLot10Vector(pIn), NaturalLogVector(vmrIn), NegLot10Vector(aPrioriP), subak, new DenseMatrix(1, aPrioriVMR.Length, NaturalLogVector(aPrioriVMR)), type));
+            return MatrixEXP(GetCoeffs(NegLog10Vector(pIn), NaturalLogVector(vmrIn), NegLog10Vector(aPrioriP), subak, new DenseMatrix(1, aPrioriVMR.Length, NaturalLogVector(aPrioriVMR)), type));
         }
 
         private static DenseMatrix GetCoeffs(double[] xIn, double[] yIn, double[] xOut, DenseMatrix avgKer, DenseMatrix apri, ConvolutionType type)
